@@ -4,6 +4,7 @@ using SolriRio.Common.Models;
 using SolriRio.Data;
 using SolriRio.Data.BLL;
 using SolriRio.Data.IBLL;
+using SolriRio.Update;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 using System;
 using SolriRio.Update;
-using SolriRio.Update.CommonHelper;
+using static SolriRio.Update.CommonHelper;
 using System.Net;
 using System.Xml;
 

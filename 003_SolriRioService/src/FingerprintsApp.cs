@@ -5,6 +5,7 @@ using Microsoft.Owin.Hosting;
 using SolriRio.API;
 using SolriRio.Quartz;
 using SolriRio.Common;
+using SolriRio.Update;
 
 namespace SolriRio.Service
 {

@@ -2,8 +2,10 @@ using System;
 using log4net;
 using System.IO;
 using Topshelf;
+using Topshelf.Log4Net;
 using log4net.Config; 
 using SolriRio.Common;
+using SolriRio.Update;
 
 namespace SolriRio.Service
 {

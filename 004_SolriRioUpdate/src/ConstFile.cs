@@ -9,7 +9,7 @@ namespace SolriRio.Update
         /// <summary>
         /// 远程地放
         /// </summary>
-        public const string SERVICEURL = "http://updates.fingerprint.example/FPAutoUpdate/";
+        public static readonly string SERVICEURL = System.Configuration.ConfigurationManager.AppSettings["SERVICEURL"] ?? "http://updates.fingerprint.example/FPAutoUpdate/";
         /// <summary>
         /// 网络地址
         /// </summary>
@@ -21,7 +21,7 @@ namespace SolriRio.Update
         /// <summary>
         /// 外部网络
         /// </summary>
-        public const string WENNET = "www.baidu.com";
+        public static readonly string WENNET = System.Configuration.ConfigurationManager.AppSettings["WENNET"] ?? "www.baidu.com";
         /// <summary>
         /// 升级进程名
         /// </summary>

@@ -29,7 +29,7 @@ namespace SolriRio.Tests
 
         private object Record(string memberId, string template, int version, int fpMode = 0)
         {
-            return new { ShopId = shop, ParentShopId = parent, MemberId = memberId, FPId = "fp-" + memberId, FPStr = template, FPVersion = version, CommonStatus = 0, FPMode = fpMode };
+            return new { ShopId = shop, ParentShopId = parent, MemberId = memberId.ToUpper(), FPId = "fp-" + memberId, FPStr = template, FPVersion = version, CommonStatus = 0, FPMode = fpMode };
         }
 
         private void Refresh(string action)

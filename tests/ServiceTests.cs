@@ -45,7 +45,7 @@ namespace SolriRio.Tests
 
         private void Sync(string memberId, string template, bool isUpdate = false, int version = 1)
         {
-            Post("SyncLocalMember", new { ShopId = shop, ParentShopId = parent, MemberId = memberId, FPId = "fp-" + memberId, FPStr = template, FPVersion = version, IsUpdate = isUpdate });
+            Post("SyncLocalMember", new { ShopId = shop, ParentShopId = parent, MemberId = memberId.ToUpper(), FPId = "fp-" + memberId, FPStr = template, FPVersion = version, IsUpdate = isUpdate });
         }
 
         [Fact]

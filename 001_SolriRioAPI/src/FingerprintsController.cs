@@ -155,7 +155,7 @@ namespace SolriRio.API
                     };
                     Members.AddEntity(member);
 
-                    Member m = Members.LoadEntity(c => c.FPId == model.FPId && c.MemberId == model.MemberId && c.FPMode == FPMode.Member).FirstOrDefault();
+                    Member m = Members.LoadEntity(c => c.FPId == member.FPId && c.MemberId == member.MemberId && c.FPMode == FPMode.Member).FirstOrDefault();
                     if (m != null)
                     {
                         fph.DBAdd((int)m.Id, model.FPStr);

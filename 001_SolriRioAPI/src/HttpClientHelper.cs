@@ -140,7 +140,7 @@ namespace SolriRio.API
                 {
                     foreach (var item in sync)
                     {
-                        var dbModel = Members.LoadEntity(c => c.MemberId == item.MemberId && c.FPId == item.FPId && c.FPMode == FPMode.Member).FirstOrDefault();
+                        var dbModel = Members.LoadEntity(c => c.MemberId == item.MemberId.ToLower() && c.FPId == item.FPId.ToLower() && c.FPMode == FPMode.Member).FirstOrDefault();
                         if (dbModel != null)
                         {
                             dbModel.Fingerprint = item.FPStr;

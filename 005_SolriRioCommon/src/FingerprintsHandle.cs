@@ -17,7 +17,7 @@ namespace SolriRio.Common
         /// <summary>
         /// 比对分数达到此值即为同一手指
         /// </summary>
-        public const int Threshold = 80;
+        private const int Threshold = 80;
 
         public static Fingerprints fp = new Fingerprints();
 

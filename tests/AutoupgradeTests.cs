@@ -14,17 +14,23 @@ namespace SolriRio.Tests
 {
     public class AutoupgradeTests
     {
-        private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
+
+        /// <summary>
+        /// The updater's bin folder for the update tests: one without SolriRio.Service.exe.
+        /// </summary>
+        private static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName + "/";
 
         private static readonly string Notes = Dir + "notes.txt";
 
         /// <summary>
-        /// A local update server: the files at ConstFile.SERVICEURL, listed in its AutoupdateService.xml.
+        /// A local update server: the files at ConstFile.SERVICEURL, listed in its AutoupdateService.xml
+        /// with their lengths (zero.txt with size 0) and url as the folder to download them from.
         /// </summary>
-        private static HttpListener Serve(Dictionary<string, string> files)
+        private static HttpListener Serve(Dictionary<string, string> files, string url = null)
         {
             files["AutoupdateService.xml"] = "<files>" + string.Concat(files.Select(f =>
-                $"<file fileName=\"{f.Key}\" lastver=\"9\" size=\"{f.Value.Length}\" url=\"{ConstFile.SERVICEURL}\" />")) + "</files>";
+                $"<file fileName=\"{f.Key}\" lastver=\"9\" size=\"{(f.Key == "zero.txt" ? 0 : f.Value.Length)}\" url=\"{url ?? ConstFile.SERVICEURL}\" />")) + "</files>";
             var listener = new HttpListener();
             listener.Prefixes.Add(ConstFile.SERVICEURL);
             listener.Start();
@@ -43,8 +49,8 @@ namespace SolriRio.Tests
         }
 
         /// <summary>
-        /// notes.txt at v1 with no backup; a current directory without SolriRio.Service.exe; the bin
-        /// folder ends with a separator, as the program's does (the test domain's lacks it).
+        /// notes.txt at v1 with no backup, in a bin folder without SolriRio.Service.exe that ends with a
+        /// separator, as the program's does (the test domain's lacks it).
         /// </summary>
         public AutoupgradeTests()
         {
@@ -60,10 +66,9 @@ namespace SolriRio.Tests
         }
 
         [Fact]
-        public void Update_SwapsChangedAndNewFiles_AndLeavesTheUpdaterInFingersUpdateFiles()
+        public void Update_SwapsChangedAndNewFiles_PastAZeroSizeOne_AndLeavesTheUpdaterInFingersUpdateFiles()
         {
-            byte[] updater = File.ReadAllBytes(Dir + "SolriRio.Update.dll");
-            using (Serve(new Dictionary<string, string> { ["notes.txt"] = "v2", ["new.txt"] = "new", ["SolriRio.Update.dll"] = "updater" }))
+            using (Serve(new Dictionary<string, string> { ["notes.txt"] = "v2", ["zero.txt"] = "0", ["new.txt"] = "new", ["SolriRio.Update.dll"] = "updater" }))
             {
                 new AutoupgradeApp().Start();
                 Helpers.Until(() => File.Exists(Dir + "new.txt"));
@@ -71,7 +76,7 @@ namespace SolriRio.Tests
             Assert.Equal("v2", File.ReadAllText(Notes));
             Assert.Equal("v1", File.ReadAllText(Notes + ".old"));
             Assert.Equal("updater", File.ReadAllText(Dir + "FingersUpdateFiles/SolriRio.Update.dll"));
-            Assert.Equal(updater, File.ReadAllBytes(Dir + "SolriRio.Update.dll"));
+            Assert.False(File.Exists(Dir + "SolriRio.Update.dll"));
         }
 
         [Fact]
@@ -96,14 +101,19 @@ namespace SolriRio.Tests
         }
 
         [Fact]
-        public void StartFingprint_StartsTheServiceInTheCurrentDirectory()
+        public void Update_WhenADownloadFails_KeepsTheFile_AndStartsTheServiceInTheBinFolder()
         {
-            Environment.CurrentDirectory = Dir;
-            AutoUpdater.StartFingprint();
+            CommonUnitity.SystemBinUrl = Bin;
+            Environment.CurrentDirectory = Bin;
+            File.WriteAllText(Bin + "notes.txt", "v1");
             int killed = 0;
             try
             {
-                Helpers.Until(() => Answers());
+                using (Serve(new Dictionary<string, string> { ["notes.txt"] = "v2" }, ConstFile.SERVICEURL.Replace("FPAutoUpdate", "gone")))
+                {
+                    new AutoupgradeApp().Start();
+                    Helpers.Until(() => Answers());
+                }
             }
             finally
             {
@@ -125,6 +135,7 @@ namespace SolriRio.Tests
                 }
             }
             Assert.Equal(1, killed);
+            Assert.Equal("v1", File.ReadAllText(Bin + "notes.txt"));
         }
 
         private static bool Answers()

@@ -9,21 +9,26 @@ using static SolriRio.Tests.Helpers;
 namespace SolriRio.Tests
 {
     /// <summary>
-    /// The service started once, as Topshelf starts it, from a current directory holding a pending
-    /// SolriRio.Update.dll in FingersUpdateFiles.
+    /// The service started once, as Topshelf starts it under the service control manager: from
+    /// another current directory, with a copy of SolriRio.Update.dll pending in the bin folder's
+    /// FingersUpdateFiles.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
-        public static readonly string Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
+        public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
 
         private readonly FingerprintsApp app = new FingerprintsApp();
 
         public ServiceFixture()
         {
+            if (Directory.Exists(Dir + "FingersUpdateFiles"))
+            {
+                Directory.Delete(Dir + "FingersUpdateFiles", true);
+            }
             Directory.CreateDirectory(Dir + "FingersUpdateFiles");
-            File.WriteAllText(Dir + "SolriRio.Update.dll", "installed");
-            File.WriteAllText(Dir + "FingersUpdateFiles/SolriRio.Update.dll", "pending");
-            Environment.CurrentDirectory = Dir;
+            File.Delete(Dir + "SolriRio.Update.dll.old");
+            File.Copy(Dir + "SolriRio.Update.dll", Dir + "FingersUpdateFiles/SolriRio.Update.dll");
+            Environment.CurrentDirectory = Path.GetTempPath();
             app.Start();
         }
 
@@ -51,8 +56,8 @@ namespace SolriRio.Tests
         [Fact]
         public void Start_InstallsThePendingUpdater_KeepingTheOldCopy()
         {
-            Assert.Equal("pending", File.ReadAllText(ServiceFixture.Dir + "SolriRio.Update.dll"));
-            Assert.Equal("installed", File.ReadAllText(ServiceFixture.Dir + "SolriRio.Update.dll.old"));
+            Assert.False(File.Exists(ServiceFixture.Dir + "FingersUpdateFiles/SolriRio.Update.dll"));
+            Assert.True(File.Exists(ServiceFixture.Dir + "SolriRio.Update.dll.old"));
         }
 
         [Fact]
@@ -95,9 +100,12 @@ namespace SolriRio.Tests
         public void EmployeeFingerprints_InsertModifyDeleteOneDeleteAll()
         {
             string id = NewId(), first = NewTemplate(), second = NewTemplate(), third = NewTemplate();
+            Assert.Equal(0, (int)Get("OpenDevice?shopId=" + shop + "&parentId=" + parent + "&fpModel=1"));
             Post("InsertEmployee", new { EmployeeId = id, ShopId = shop, ParentId = parent, Fingerprint = first, FPId = "fp1" });
             Post("InsertEmployee", new { EmployeeId = id, ShopId = shop, ParentId = parent, Fingerprint = second, FPId = "fp2" });
             Post("ModifyEmployee", new { EmployeeId = id, OldCode = first, Fingerprint = third });
+            Place(third);
+            Assert.Equal(id, (string)Get("Verify")["PersonId"]);
             Post("DeleteEmpCode", new { EmployeeId = id, ShopId = shop, Fingerprint = second, CommonStatus = 1 });
             Assert.Equal(new[] { third }, Fingerprints(id, 1));
             Assert.Empty(Fingerprints(id));

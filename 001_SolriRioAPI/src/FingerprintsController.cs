@@ -35,7 +35,7 @@ namespace SolriRio.API
         public IHttpActionResult RefreshMember([FromBody]RequestModel model)
         {
             if (model == null || model.PId == "" || model.CId == ""
-                || Guid.Parse(model.PId) == Guid.Empty || Guid.Parse(model.CId) == Guid.Empty)
+                || !Guid.TryParse(model.PId, out Guid pId) || pId == Guid.Empty || !Guid.TryParse(model.CId, out Guid cId) || cId == Guid.Empty)
                 return Ok("店铺Id不能为空");
             try
             {
@@ -102,6 +102,7 @@ namespace SolriRio.API
             catch (Exception ex)
             {
                 CommonHelper.AppLogger.InfoFormat("RefreshEmployee:" + ex.ToString());
+                return Ok(-1);
             }
             return Ok(1);
         }
@@ -194,6 +195,7 @@ namespace SolriRio.API
                 List<Member> list = Members.LoadEntity(c => strIds.Contains(c.MemberId)).ToList();
                 list.ForEach(c => c.CommonStatus = CommonStatus.Deleted);
                 Members.UpdateEntities(list.ToArray());
+                list.ForEach(c => fph.DBDelOne((int)c.Id));
                 CommonHelper.AppLogger.InfoFormat("删除会员");
             }
             catch (Exception ex) 
@@ -284,6 +286,9 @@ namespace SolriRio.API
                 {
                     ep.Fingerprint = model.Fingerprint;
                     Members.UpdateEntity(ep);
+
+                    fph.DBDelOne((int)ep.Id);
+                    fph.DBAdd((int)ep.Id, ep.Fingerprint);
                     CommonHelper.AppLogger.InfoFormat("修改员工:" + model.EmployeeId);
                 }
             }

@@ -43,7 +43,7 @@ namespace SolriRio.Service
         private void CopyFiles()
         {
 
-            string baseurl = System.Environment.CurrentDirectory + "\\";
+            string baseurl = AppDomain.CurrentDomain.BaseDirectory + "\\";
             string path = baseurl + "FingersUpdateFiles\\";
 
             if (Directory.Exists(path))

@@ -75,6 +75,10 @@ namespace SolriRio.Update
             {
                 CommonHelper.AppLogger.InfoFormat("不能访问外网：" + e.ToString());
             }
+            finally
+            {
+                ping.Dispose();
+            }
             return false;
         }
 
@@ -233,10 +237,12 @@ namespace SolriRio.Update
                     clientDownload.Proxy.Credentials = CredentialCache.DefaultCredentials;
                     clientDownload.Credentials = CredentialCache.DefaultCredentials;
 
+                    Exception downloadError = null;
                     clientDownload.DownloadFileCompleted += (sender, e) =>
                     {
                         try
                         {
+                            downloadError = e.Error;
                             evtPerDonwload.Set();
                         }
                         catch (Exception error)
@@ -262,6 +268,10 @@ namespace SolriRio.Update
 
                     clientDownload.Dispose();
                     clientDownload = null;
+                    if (downloadError != null)
+                    {
+                        throw downloadError;
+                    }
 
                     downloadFileList.Remove(file);
                 }
@@ -272,6 +282,7 @@ namespace SolriRio.Update
             }
             if (downloadFileList.Count > 0)
             {
+                StartFingprint();
                 return;
             }
             foreach (Updatefile item in allFileList)
@@ -294,7 +305,7 @@ namespace SolriRio.Update
                     FileInfo minfo = new FileInfo(oldfilePath);
                     if (item.Size <= 0)
                     {
-                        break;
+                        continue;
                     }
                     if (!string.IsNullOrEmpty(folderUrlFile))
                     {
@@ -434,7 +445,7 @@ namespace SolriRio.Update
         {
             try
             {
-                string filePath = Environment.CurrentDirectory;
+                string filePath = CommonUnitity.SystemBinUrl;
                 if (!IfExist(ConstFile.PROCESERVICE)
                     && File.Exists(filePath + "\\SolriRio.Service.exe"))
                 {

@@ -35,7 +35,7 @@ namespace SolriRio.Update
         /// <summary>
         /// 每个文件下载信号
         /// </summary>
-        private ManualResetEvent evtPerDonwload;
+        private ManualResetEvent evtPerDownload;
         /// <summary>
         /// 下载客户端
         /// </summary>
@@ -48,7 +48,7 @@ namespace SolriRio.Update
         /// </summary>
         public AutoUpdater()
         {
-            config = Config.LoadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory));
+            config = Config.LoadConfig(AppDomain.CurrentDomain.BaseDirectory);
             CloseUpgrade(ConstFile.PROCESERVICE);
 
             while (!ConnectService(ConstFile.WENNET))
@@ -98,9 +98,9 @@ namespace SolriRio.Update
                         RemoteFile remoteFile = remoteFiles[serverFile.FileName];
 
                         string LastRemoteVer = remoteFile.LastVer;
-                        string LaseLocalVer = serverFile.LastVer;
+                        string LastLocalVer = serverFile.LastVer;
 
-                        if (serverFile.FileName.ToString().EndsWith(".xml") || (LastRemoteVer != LaseLocalVer))
+                        if (serverFile.FileName.EndsWith(".xml") || (LastRemoteVer != LastLocalVer))
                         {
                             downloadFileList.Add(remoteFile);
                             allFileList.Add(remoteFile);
@@ -131,7 +131,7 @@ namespace SolriRio.Update
             }
             else
             {
-                StartFingprint();
+                StartFingerprint();
             }
         }
         /// <summary>
@@ -141,17 +141,17 @@ namespace SolriRio.Update
         {
             foreach (Updatefile item in downloadFileListTemp)
             {
-                string folderUrl = CommonUnitity.GetFolderUrl(item);
+                string folderUrl = CommonUtility.GetFolderUrl(item);
                 string filePath = string.Empty;
                 try
                 {
                     if (!string.IsNullOrEmpty(folderUrl))
                     {
-                        filePath = Path.Combine(CommonUnitity.SystemBinUrl + folderUrl.Substring(1), item.FileName);
+                        filePath = Path.Combine(CommonUtility.SystemBinUrl + folderUrl.Substring(1), item.FileName);
                     }
                     else
                     {
-                        filePath = Path.Combine(CommonUnitity.SystemBinUrl, item.FileName);
+                        filePath = Path.Combine(CommonUtility.SystemBinUrl, item.FileName);
                     }
                     if (filePath.EndsWith("_"))
                     {
@@ -215,12 +215,12 @@ namespace SolriRio.Update
         ///  <param name="o"></param>
         private void ProcDownload(object o)
         {
-            string folderUrl = Path.Combine(CommonUnitity.SystemBinUrl, ConstFile.TEMPFOLDERNAME);
+            string folderUrl = Path.Combine(CommonUtility.SystemBinUrl, ConstFile.TEMPFOLDERNAME);
             if (!Directory.Exists(folderUrl))
             {
                 Directory.CreateDirectory(folderUrl);
             }
-            evtPerDonwload = new ManualResetEvent(false);
+            evtPerDownload = new ManualResetEvent(false);
             try
             {
                 while (!evtDownload.WaitOne(0, false))
@@ -243,28 +243,28 @@ namespace SolriRio.Update
                         try
                         {
                             downloadError = e.Error;
-                            evtPerDonwload.Set();
+                            evtPerDownload.Set();
                         }
                         catch (Exception error)
                         {
                             CommonHelper.AppLogger.InfoFormat(error.ToString());
                         }
                     };
-                    evtPerDonwload.Reset();
+                    evtPerDownload.Reset();
 
-                    string folderUrlFile = CommonUnitity.GetFolderUrl(file);
+                    string folderUrlFile = CommonUtility.GetFolderUrl(file);
                     if (!string.IsNullOrEmpty(folderUrlFile))
                     {
-                        folderUrl = Path.Combine(CommonUnitity.SystemBinUrl, ConstFile.TEMPFOLDERNAME);
+                        folderUrl = Path.Combine(CommonUtility.SystemBinUrl, ConstFile.TEMPFOLDERNAME);
                         folderUrl += folderUrlFile;
                     }
                     else
                     {
-                        folderUrl = Path.Combine(CommonUnitity.SystemBinUrl, ConstFile.TEMPFOLDERNAME);
+                        folderUrl = Path.Combine(CommonUtility.SystemBinUrl, ConstFile.TEMPFOLDERNAME);
                     }
 
                     clientDownload.DownloadFileAsync(new Uri(file.Url + file.FileName), Path.Combine(folderUrl, file.FileName), file);
-                    evtPerDonwload.WaitOne();
+                    evtPerDownload.WaitOne();
 
                     clientDownload.Dispose();
                     clientDownload = null;
@@ -282,37 +282,36 @@ namespace SolriRio.Update
             }
             if (downloadFileList.Count > 0)
             {
-                StartFingprint();
+                StartFingerprint();
                 return;
             }
             foreach (Updatefile item in allFileList)
             {
-                string folderUrlFile = CommonUnitity.GetFolderUrl(item);
+                string folderUrlFile = CommonUtility.GetFolderUrl(item);
                 string newfilePath = string.Empty;
                 string oldfilePath = string.Empty;
                 try
                 {
                     if (!string.IsNullOrEmpty(folderUrlFile))
                     {
-                        newfilePath = Path.Combine(CommonUnitity.SystemBinUrl + folderUrlFile.Substring(1), item.FileName);
-                        oldfilePath = Path.Combine(CommonUnitity.SystemBinUrl + ConstFile.TEMPFOLDERNAME + folderUrlFile, item.FileName);
+                        newfilePath = Path.Combine(CommonUtility.SystemBinUrl + folderUrlFile.Substring(1), item.FileName);
+                        oldfilePath = Path.Combine(CommonUtility.SystemBinUrl + ConstFile.TEMPFOLDERNAME + folderUrlFile, item.FileName);
                     }
                     else
                     {
-                        newfilePath = Path.Combine(CommonUnitity.SystemBinUrl, item.FileName);
-                        oldfilePath = Path.Combine(CommonUnitity.SystemBinUrl + ConstFile.TEMPFOLDERNAME, item.FileName);
+                        newfilePath = Path.Combine(CommonUtility.SystemBinUrl, item.FileName);
+                        oldfilePath = Path.Combine(CommonUtility.SystemBinUrl + ConstFile.TEMPFOLDERNAME, item.FileName);
                     }
-                    FileInfo minfo = new FileInfo(oldfilePath);
                     if (item.Size <= 0)
                     {
                         continue;
                     }
                     if (!string.IsNullOrEmpty(folderUrlFile))
                     {
-                        string Url = CommonUnitity.SystemBinUrl + folderUrlFile.Substring(1);
-                        if (!Directory.Exists(Url))
+                        string url = CommonUtility.SystemBinUrl + folderUrlFile.Substring(1);
+                        if (!Directory.Exists(url))
                         {
-                            Directory.CreateDirectory(Url);
+                            Directory.CreateDirectory(url);
                         }
                     }
                     if (item.FileName != "SolriRio.Update.dll" && item.FileName != "SolriRio.Autoupgrade.exe")
@@ -345,7 +344,7 @@ namespace SolriRio.Update
                     }
 
                 }
-                StartFingprint();
+                StartFingerprint();
             }
             evtDownload.Set();
         }
@@ -358,18 +357,18 @@ namespace SolriRio.Update
         /// <returns></returns>
         public static Boolean RemoteFileExists(string fileUrl)
         {
-            HttpWebRequest requset = null;
-            HttpWebResponse respon = null;
+            HttpWebRequest request = null;
+            HttpWebResponse response = null;
             try
             {
-                requset = (HttpWebRequest)WebRequest.Create(fileUrl);
-                respon = (HttpWebResponse)(requset.GetResponse());
-                if (respon.ContentLength != 0)
+                request = (HttpWebRequest)WebRequest.Create(fileUrl);
+                response = (HttpWebResponse)(request.GetResponse());
+                if (response.ContentLength != 0)
                 {
-                    if (requset != null)
-                        requset.Abort();
-                    if (respon != null)
-                        respon.Close();
+                    if (request != null)
+                        request.Abort();
+                    if (response != null)
+                        response.Close();
 
                     return true;
                 }
@@ -380,10 +379,10 @@ namespace SolriRio.Update
             }
             finally
             {
-                if (requset != null)
-                    requset.Abort();
-                if (respon != null)
-                    respon.Close();
+                if (request != null)
+                    request.Abort();
+                if (response != null)
+                    response.Close();
 
             }
             return false;
@@ -441,11 +440,11 @@ namespace SolriRio.Update
         /// <summary>
         /// P启动服务
         /// </summary>
-        public static void StartFingprint()
+        public static void StartFingerprint()
         {
             try
             {
-                string filePath = CommonUnitity.SystemBinUrl;
+                string filePath = CommonUtility.SystemBinUrl;
                 if (!IfExist(ConstFile.PROCESERVICE)
                     && File.Exists(filePath + "\\SolriRio.Service.exe"))
                 {
@@ -484,13 +483,13 @@ namespace SolriRio.Update
         /// <returns></returns>
         private static Boolean IfExist(string processName)
         {
-            Boolean sate = false;
+            Boolean exists = false;
             Process[] myproc = Process.GetProcessesByName(processName);
             if (myproc.Length != 0)
             {
-                sate = true;
+                exists = true;
             }
-            return sate;
+            return exists;
         }
         /// <summary>
         /// 关闭进程

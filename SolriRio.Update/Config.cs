@@ -29,7 +29,7 @@ namespace SolriRio.Update
             //遍历文件夹
             foreach (FileInfo fileInfo in dicInfo.GetFiles())
             {
-                files.Add(new Updatefile { FileName = fileInfo.Name, Size = fileInfo.Length, LastVer = FileVersionInfo.GetVersionInfo(@fileInfo.FullName).FileVersion, Url = directory });
+                files.Add(new Updatefile { FileName = fileInfo.Name, Size = fileInfo.Length, LastVer = FileVersionInfo.GetVersionInfo(fileInfo.FullName).FileVersion, Url = directory });
             }
             return files;
         }
@@ -38,7 +38,7 @@ namespace SolriRio.Update
         /// </summary>
         public static Config LoadConfig(string path)
         {
-            DirectoryInfo dicInfo = new DirectoryInfo(@path);
+            DirectoryInfo dicInfo = new DirectoryInfo(path);
             return new Config
              {
                  UpdateFileList = PopuAllDirectory(path, dicInfo),

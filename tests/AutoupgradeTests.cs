@@ -54,7 +54,7 @@ namespace SolriRio.Tests
         /// </summary>
         public AutoupgradeTests()
         {
-            CommonUnitity.SystemBinUrl = Dir;
+            CommonUtility.SystemBinUrl = Dir;
             Environment.CurrentDirectory = Path.GetTempPath();
             File.WriteAllText(Notes, "v1");
             File.Delete(Notes + ".old");
@@ -103,7 +103,7 @@ namespace SolriRio.Tests
         [Fact]
         public void Update_WhenADownloadFails_KeepsTheFile_AndStartsTheServiceInTheBinFolder()
         {
-            CommonUnitity.SystemBinUrl = Bin;
+            CommonUtility.SystemBinUrl = Bin;
             Environment.CurrentDirectory = Bin;
             File.WriteAllText(Bin + "notes.txt", "v1");
             int killed = 0;

@@ -8,7 +8,7 @@ namespace SolriRio.Update
     /// <summary>
     /// 公共类
     /// </summary>
-    public class CommonUnitity
+    public class CommonUtility
     {
         /// <summary>
         /// bin 路径
@@ -27,12 +27,12 @@ namespace SolriRio.Update
         /// </summary>
         /// <param name="file"></param>
         /// <returns></returns>
-        public static string GetFolderUrl(Updatefile @file)
+        public static string GetFolderUrl(Updatefile file)
         {
             string DivisionStr = @"\";
             var fileUrl = file.Url;
-            int fileIndex = @fileUrl.IndexOf("/", 15) + 1;
-            string folder = @fileUrl.Substring(fileIndex);
+            int fileIndex = fileUrl.IndexOf("/", 15) + 1;
+            string folder = fileUrl.Substring(fileIndex);
             if (folder.IndexOf("/") != -1)
             {
                 string tempPath = SystemBinUrl + ConstFile.TEMPFOLDERNAME + DivisionStr;

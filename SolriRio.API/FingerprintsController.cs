@@ -460,8 +460,7 @@ namespace SolriRio.API
             }
             try
             {
-               int s= fph.DBMatch(strTemp1, strTemp2);
-                return Ok(s);
+                return Ok(fph.DBMatch(strTemp1, strTemp2));
             }
             catch (Exception ex)
             {
@@ -476,17 +475,17 @@ namespace SolriRio.API
         {
             try
             {
-                FPComparison fPComparison = new FPComparison();
-                int score = fph.DBIdentify(fPComparison, errorTimes);
+                FPComparison comparison = new FPComparison();
+                int score = fph.DBIdentify(comparison, errorTimes);
                 if(score == 0)
                 {
-                    GetPersonId(fPComparison);
+                    GetPersonId(comparison);
                 }
                 else
                 {
-                    fPComparison.Score = score;
+                    comparison.Score = score;
                 }
-                return Ok(fPComparison);
+                return Ok(comparison);
             }
             catch (Exception ex)
             {

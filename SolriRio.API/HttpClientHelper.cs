@@ -30,7 +30,7 @@ namespace SolriRio.API
         /// 获取服务器需要更新的数据
         /// </summary>
         /// <param name="model">请求参数</param>
-        public static IEnumerable<MemberModel> RefreshDate(RequestModel model)
+        public static IEnumerable<MemberModel> RefreshData(RequestModel model)
         {
             try
             {
@@ -45,10 +45,10 @@ namespace SolriRio.API
                     maxVersion,
                     FPMode = FPMode.Member
                 };
-                var request = Client.PostAsJsonAsync(model.RefreshUrl, postData).Result;
-                if (request.StatusCode == System.Net.HttpStatusCode.OK)
+                var response = Client.PostAsJsonAsync(model.RefreshUrl, postData).Result;
+                if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    return request.Content.ReadAsAsync<IEnumerable<MemberModel>>().Result;
+                    return response.Content.ReadAsAsync<IEnumerable<MemberModel>>().Result;
                 }
             }
             catch (Exception ex)
@@ -77,10 +77,10 @@ namespace SolriRio.API
                     maxVersion = 0,
                     FPMode = FPMode.Employee
                 };
-                var request = Client.PostAsJsonAsync(model.RefreshUrl, postData).Result;
-                if (request.StatusCode == System.Net.HttpStatusCode.OK)
+                var response = Client.PostAsJsonAsync(model.RefreshUrl, postData).Result;
+                if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    return request.Content.ReadAsAsync<IEnumerable<MemberModel>>().Result;
+                    return response.Content.ReadAsAsync<IEnumerable<MemberModel>>().Result;
                 }
             }
             catch (Exception ex)
@@ -135,7 +135,7 @@ namespace SolriRio.API
         {
             try
             {
-                var sync = RefreshDate(model);
+                var sync = RefreshData(model);
                 if (sync != null && sync.Any())
                 {
                     foreach (var item in sync)

@@ -21,8 +21,8 @@ namespace SolriRio.Service
 
             // The updater executables must not be running while their files are replaced, so they
             // are killed first, including any vshost copy.
-            CloseUpgrade("SolriRio.Autoupgrade");
-            CloseUpgrade("SolriRio.Autoupgrade.vshost");
+            CloseUpgrade(ConstFile.PROCEAUTOUPGRADE);
+            CloseUpgrade(ConstFile.PROCEAUTOUPGRADEVS);
             // Short pause so killed processes can release file handles before the files are moved.
             System.Threading.Thread.Sleep(200);
             CopyFiles();
@@ -44,24 +44,24 @@ namespace SolriRio.Service
         {
 
             string baseurl = AppDomain.CurrentDomain.BaseDirectory + "\\";
-            string path = baseurl + "FingersUpdateFiles\\";
+            string path = baseurl + ConstFile.TEMPFOLDERNAME + "\\";
 
             if (Directory.Exists(path))
             {
                 DirectoryInfo dir = new DirectoryInfo(path);
-                foreach (var files in dir.GetFiles())
+                foreach (var file in dir.GetFiles())
                 {
                     // Empty files are skipped so a zero-byte download never replaces a working
                     // file.
-                    if (files.Length > 0)
+                    if (file.Length > 0)
                     {
                         try
                         {
                             // Only these two names are installed; any other file in the folder is
                             // left untouched.
-                            if (files.Name == "SolriRio.Update.dll"|| files.Name == "SolriRio.Autoupgrade.exe")
+                            if (file.Name == "SolriRio.Update.dll"|| file.Name == "SolriRio.Autoupgrade.exe")
                             {
-                                MoveFolderToOld(path + files.Name, baseurl + files.Name);
+                                MoveFolderToOld(path + file.Name, baseurl + file.Name);
                             }
 
 
